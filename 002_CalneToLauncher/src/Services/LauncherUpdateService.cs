@@ -78,10 +78,10 @@ namespace CalneTo.Launcher.Services
             }
             Directory.CreateDirectory(updateDirectory);
 
-            string newExecutable = Path.Combine(updateDirectory, "RalviVio.exe.new");
-            string updaterExecutable = Path.Combine(updateDirectory, "RalviVio.Updater.exe");
+            string newExecutable = Path.Combine(updateDirectory, "CalneToLauncher.exe.new");
+            string updaterExecutable = Path.Combine(updateDirectory, "CalneToLauncher.Updater.exe");
 
-            Report(progress, "Downloading", "RalviVio.exe", 0, 0, 0);
+            Report(progress, "Downloading", "CalneToLauncher.exe", 0, 0, 0);
             byte[] downloaded = await DownloadWithProgressAsync(downloadUri, progress, cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             Report(progress, "Verifying", "Checking SHA-256...", downloaded.Length, downloaded.Length, 0);
@@ -115,7 +115,7 @@ namespace CalneTo.Launcher.Services
 
             if (!File.Exists(newExecutable))
             {
-                throw new InvalidOperationException("The launcher update package did not contain RalviVio.exe.");
+                throw new InvalidOperationException("The launcher update package did not contain CalneToLauncher.exe.");
             }
 
             File.Copy(currentExecutable, updaterExecutable, true);
@@ -178,7 +178,7 @@ namespace CalneTo.Launcher.Services
                         {
                             lastReportTicks = ticks;
                             double elapsedSeconds = Math.Max(0.001, speedTimer.Elapsed.TotalSeconds);
-                            Report(progress, "Downloading", "RalviVio.exe", completed, totalBytes > 0 ? totalBytes : completed, completed / elapsedSeconds);
+                            Report(progress, "Downloading", "CalneToLauncher.exe", completed, totalBytes > 0 ? totalBytes : completed, completed / elapsedSeconds);
                         }
                     }
 
@@ -187,7 +187,7 @@ namespace CalneTo.Launcher.Services
                         throw new InvalidOperationException("The launcher update download was empty.");
                     }
 
-                    Report(progress, "Downloading", "RalviVio.exe", output.Length, output.Length, output.Length / Math.Max(0.001, speedTimer.Elapsed.TotalSeconds));
+                    Report(progress, "Downloading", "CalneToLauncher.exe", output.Length, output.Length, output.Length / Math.Max(0.001, speedTimer.Elapsed.TotalSeconds));
                     return output.ToArray();
                 }
             }
@@ -218,10 +218,10 @@ namespace CalneTo.Launcher.Services
             Directory.CreateDirectory(extractPath);
             ZipFile.ExtractToDirectory(zipPath, extractPath);
 
-            string[] found = Directory.GetFiles(extractPath, "RalviVio.exe", SearchOption.AllDirectories);
+            string[] found = Directory.GetFiles(extractPath, "CalneToLauncher.exe", SearchOption.AllDirectories);
             if (found.Length == 0)
             {
-                throw new InvalidOperationException("The launcher update zip does not contain RalviVio.exe.");
+                throw new InvalidOperationException("The launcher update zip does not contain CalneToLauncher.exe.");
             }
 
             string newExe = found.OrderBy(path => path.Length).First();
@@ -230,7 +230,7 @@ namespace CalneTo.Launcher.Services
             foreach (string sourceFile in Directory.GetFiles(sourceRoot, "*", SearchOption.AllDirectories))
             {
                 string relative = sourceFile.Substring(sourceRoot.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-                if (string.Equals(Path.GetFileName(sourceFile), "RalviVio.exe", StringComparison.OrdinalIgnoreCase) ||
+                if (string.Equals(Path.GetFileName(sourceFile), "CalneToLauncher.exe", StringComparison.OrdinalIgnoreCase) ||
                     relative.IndexOf("..", StringComparison.Ordinal) >= 0)
                 {
                     continue;
@@ -253,7 +253,7 @@ namespace CalneTo.Launcher.Services
                 }
             }
 
-            newExecutable = Path.Combine(updateDirectory, "RalviVio.exe.new");
+            newExecutable = Path.Combine(updateDirectory, "CalneToLauncher.exe.new");
             File.Copy(newExe, newExecutable, true);
         }
 
