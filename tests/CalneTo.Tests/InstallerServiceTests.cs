@@ -14,6 +14,7 @@ namespace CalneTo.Tests
         [Fact]
         public void BuiltSetupGivesAPayloadFolderHoldingTheLauncher()
         {
+            Assert.NotNull(typeof(InstallerService).Assembly.GetManifestResourceStream(EmbeddedResources.SharedDllResourceName));
             string payload = InstallerService.ResolveLauncherPayloadDirectory();
             try
             {
