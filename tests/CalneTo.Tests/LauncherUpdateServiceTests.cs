@@ -21,9 +21,12 @@ namespace CalneTo.Tests
             using (MemoryStream buffer = new MemoryStream())
             {
                 using (ZipArchive archive = new ZipArchive(buffer, ZipArchiveMode.Create, true))
-                using (Stream entry = archive.CreateEntry("CalneToLauncher/CalneToLauncher.exe").Open())
                 {
-                    entry.Write(launcher, 0, launcher.Length);
+                    foreach (string name in new[] { "CalneToLauncher.exe", "Loaded.dll" })
+                    using (Stream entry = archive.CreateEntry("CalneToLauncher/" + name).Open())
+                    {
+                        entry.Write(launcher, 0, launcher.Length);
+                    }
                 }
 
                 zip = buffer.ToArray();
@@ -43,12 +46,22 @@ namespace CalneTo.Tests
                 config.AllowInsecureHttp = true;
                 LauncherUpdateService service = new LauncherUpdateService();
 
-                Assert.True(service.IsUpdateAvailable(state));
-                await service.ScheduleUpdateAsync(config, state, null, CancellationToken.None);
+                // A library the running launcher has loaded cannot be overwritten until it exits.
+                string loaded = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Loaded.dll");
+                File.WriteAllText(loaded, "old");
+                using (new FileStream(loaded, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    Assert.True(service.IsUpdateAvailable(state));
+                    await service.ScheduleUpdateAsync(config, state, null, CancellationToken.None);
+                }
+
+                Assert.Equal("old", File.ReadAllText(loaded));
+                File.Delete(loaded);
             }
 
-            string staged = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".calneto-launcher-update", "CalneToLauncher.exe.new");
-            Assert.Equal(launcher, File.ReadAllBytes(staged));
+            string update = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".calneto-launcher-update");
+            Assert.Equal(launcher, File.ReadAllBytes(Path.Combine(update, "CalneToLauncher.exe.new")));
+            Assert.Equal(launcher, File.ReadAllBytes(Path.Combine(update, "files", "Loaded.dll")));
         }
 
         [Fact]
@@ -59,9 +72,12 @@ namespace CalneTo.Tests
             string destination = Path.Combine(folder, "CalneToLauncher.exe");
             TestServer.WriteScript(staged, "exit 0");
             File.WriteAllText(destination, "old");
+            Directory.CreateDirectory(Path.Combine(folder, "files", "Renderer"));
+            File.WriteAllText(Path.Combine(folder, "files", "Renderer", "Loaded.dll"), "new");
 
             Assert.True(LauncherUpdateService.TryRunUpdater(new[] { "--apply-launcher-update", staged, destination, TestServer.ExitedProcessId().ToString() }));
             Assert.StartsWith("#!/bin/sh", File.ReadAllText(destination));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(folder, "Renderer", "Loaded.dll")));
             Assert.False(File.Exists(staged));
         }
     }

@@ -17,6 +17,7 @@ namespace CalneTo.Launcher.Services
     {
         private const string UpdateDirectoryName = ".calneto-launcher-update";
         private const string UpdaterArgument = "--apply-launcher-update";
+        private const string StagedFilesDirectoryName = "files";
         private const long MaxUpdateBytes = 80L * 1024L * 1024L;
 
         public string CurrentVersion
@@ -249,7 +250,10 @@ namespace CalneTo.Launcher.Services
                 }
                 else
                 {
-                    File.Copy(sourceFile, destination, true);
+                    // Files the running launcher holds can't be overwritten, so the updater copies them in after it exits.
+                    string staged = Path.Combine(updateDirectory, StagedFilesDirectoryName, relative);
+                    Directory.CreateDirectory(Path.GetDirectoryName(staged));
+                    File.Copy(sourceFile, staged, true);
                 }
             }
 
@@ -287,6 +291,14 @@ namespace CalneTo.Launcher.Services
             {
                 try
                 {
+                    string stagedFiles = Path.Combine(Path.GetDirectoryName(source), StagedFilesDirectoryName);
+                    foreach (string stagedFile in Directory.Exists(stagedFiles) ? Directory.GetFiles(stagedFiles, "*", SearchOption.AllDirectories) : new string[0])
+                    {
+                        string target = Path.Combine(Path.GetDirectoryName(destination), stagedFile.Substring(stagedFiles.Length + 1));
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        File.Copy(stagedFile, target, true);
+                    }
+
                     File.Copy(source, destination, true);
                     lastFileException = null;
                     break;
