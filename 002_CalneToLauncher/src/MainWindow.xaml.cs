@@ -1483,11 +1483,19 @@ namespace CalneTo.Launcher
         private void OpenFolderButton_Click(object sender, RoutedEventArgs e)
         {
             string gameRoot = GamePathService.ResolveGameRoot(_config);
-            Process.Start(new ProcessStartInfo
+            try
             {
-                FileName = gameRoot,
-                UseShellExecute = true
-            });
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = gameRoot,
+                    UseShellExecute = true
+                });
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Unable to open the game folder.", ex);
+                MessageBox.Show(ex.Message, "Unable to Open Folder", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         /// <summary>
