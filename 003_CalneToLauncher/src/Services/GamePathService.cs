@@ -357,7 +357,9 @@ namespace CalneTo.Launcher.Services
                 return string.Empty;
             }
 
-            return Path.GetFullPath(path.Trim()).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // A drive root keeps its separator: "C:" alone names the current folder on that drive.
+            string full = Path.GetFullPath(path.Trim());
+            return full.Length > Path.GetPathRoot(full).Length ? full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) : full;
         }
 
         /// <summary>
