@@ -352,8 +352,8 @@ namespace CalneTo.Launcher
                     {
                         // Counts only entries whose path ends in .mpq. For example, two MPQs of
                         // 1,572,864 bytes each give "Includes 2 patch MPQ(s) (3.0 MB)".
-                        string u = pending.ManifestFile != null ? pending.ManifestFile.Path : null;
-                        if (u != null && u.EndsWith(".mpq", StringComparison.OrdinalIgnoreCase))
+                        string path = pending.ManifestFile != null ? pending.ManifestFile.Path : null;
+                        if (path != null && path.EndsWith(".mpq", StringComparison.OrdinalIgnoreCase))
                         {
                             mpqCount++;
                             mpqBytes += pending.ManifestFile.Size;

@@ -147,7 +147,7 @@ namespace CalneTo.Launcher.Services
             LauncherConfig existing = JsonService.Deserialize<LauncherConfig>(existingText) ?? LauncherConfig.CreateDefault();
             LauncherConfig shipped = JsonService.Deserialize<LauncherConfig>(shippedText) ?? LauncherConfig.CreateDefault();
 
-            int sharedPatchAppliedCount = 0;
+            int mergedFieldCount = 0;
 
             // Only readable and writable properties marked [DataMember] take part. The key
             // searched is DataMember.Name when set, so renamed members are looked up under their
@@ -177,13 +177,13 @@ namespace CalneTo.Launcher.Services
                 {
                     object value = property.GetValue(shipped, null);
                     property.SetValue(existing, value, null);
-                    sharedPatchAppliedCount++;
+                    mergedFieldCount++;
                 }
             }
 
             // With nothing missing, the user's file is not rewritten at all, so its own formatting
             // is kept.
-            if (sharedPatchAppliedCount == 0)
+            if (mergedFieldCount == 0)
             {
                 Logger.Info("launcher.config.json already has every shipped field; left user settings unchanged.");
                 return;
@@ -193,7 +193,7 @@ namespace CalneTo.Launcher.Services
             string json = JsonService.Serialize(existing);
             string pretty = PrettyPrintJson(json);
             File.WriteAllText(destinationConfigPath, pretty, Encoding.UTF8);
-            Logger.Info("Merged " + sharedPatchAppliedCount + " missing field(s) into launcher.config.json from the update package.");
+            Logger.Info("Merged " + mergedFieldCount + " missing field(s) into launcher.config.json from the update package.");
         }
 
         /// <summary>
