@@ -65,7 +65,7 @@ namespace CalneTo.Setup
             {
                 // MainModule can throw or be null; the fallback and the catch both mean "not
                 // uninstall", so the wizard runs.
-                string exeName = Path.GetFileNameWithoutExtension(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName ?? "");
+                string exeName = Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().MainModule?.FileName ?? "");
                 if (string.Equals(exeName, "Uninstall", StringComparison.OrdinalIgnoreCase))
                     return true;
             }

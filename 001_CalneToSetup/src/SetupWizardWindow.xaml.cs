@@ -743,8 +743,7 @@ public partial class SetupWizardWindow : Window
             return;
         }
 
-        string stamp = DateTime.Now.ToString("HH:mm:ss") + "  " + line.Trim();
-        _activityLines.Add(stamp);
+        _activityLines.Add(DateTime.Now.ToString("HH:mm:ss") + "  " + line.Trim());
         // The log keeps at most 200 lines and drops the oldest first.
         while (_activityLines.Count > 200)
         {

@@ -764,8 +764,7 @@ namespace CalneTo.Launcher
             }
 
             string token = value.Trim();
-            string upper = token.ToUpperInvariant();
-            switch (upper)
+            switch (token.ToUpperInvariant())
             {
                 case "CHAT":
                 case "D2DV":
@@ -1126,7 +1125,7 @@ namespace CalneTo.Launcher
 
                 Logger.Info("Install health warnings: " + string.Join(" | ", report.Warnings));
                 bool suppressFuture;
-                CalneTo.Launcher.Services.InstallHealthDialog.Show(
+                InstallHealthDialog.Show(
                     this,
                     report.Warnings.ToArray(),
                     out suppressFuture);

@@ -68,11 +68,7 @@ namespace CalneTo.Launcher.Services
                     list.SelectedIndex = existingIndex + 1;
                 }
 
-                string[] registryValue = BuildRegistryValue(list);
-                key.SetValue(DiabloGatewayValue, registryValue, RegistryValueKind.MultiString);
-
-                const bool removedLegacyBnetIp = false;
-                const int removedAuxBattleNet = 0;
+                key.SetValue(DiabloGatewayValue, BuildRegistryValue(list), RegistryValueKind.MultiString);
 
                 Logger.Info(string.Format(
                     "Gateway ensured. Address={0}, Added={1}, Updated={2}, Selected={3}",
@@ -86,8 +82,8 @@ namespace CalneTo.Launcher.Services
                     Added = added,
                     Updated = updated,
                     Selected = selectGateway,
-                    RemovedLegacyBnetIp = removedLegacyBnetIp,
-                    RemovedAuxBattleNet = removedAuxBattleNet,
+                    RemovedLegacyBnetIp = false,
+                    RemovedAuxBattleNet = 0,
                     GatewayCount = list.Entries.Count
                 };
             }

@@ -58,7 +58,7 @@ namespace CalneTo.Launcher.Services
             }
 
             if (!string.Equals(downloadUri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
-                && config.AllowInsecureHttp == false)
+                && !config.AllowInsecureHttp)
             {
                 throw new InvalidOperationException("Launcher updates must use HTTPS.");
             }
@@ -99,8 +99,8 @@ namespace CalneTo.Launcher.Services
             }
 
             Report(progress, "Preparing", "Staging launcher files...", downloaded.Length, downloaded.Length, 0);
-            bool isExecutable = downloaded.Length >= 2 && downloaded[0] == (byte)'M' && downloaded[1] == (byte)'Z';
-            bool isZip = downloaded.Length >= 4 && downloaded[0] == (byte)'P' && downloaded[1] == (byte)'K';
+            bool isExecutable = downloaded.Length >= 2 && downloaded[0] == 'M' && downloaded[1] == 'Z';
+            bool isZip = downloaded.Length >= 4 && downloaded[0] == 'P' && downloaded[1] == 'K';
             if (isZip)
             {
                 PrepareUpdateFromZip(downloaded, updateDirectory, baseDirectory, out newExecutable);
@@ -270,9 +270,8 @@ namespace CalneTo.Launcher.Services
 
             string source = args[1];
             string destination = args[2];
-            string processId = args[3];
             int parentId;
-            if (!int.TryParse(processId, out parentId))
+            if (!int.TryParse(args[3], out parentId))
             {
                 return true;
             }

@@ -136,7 +136,7 @@ namespace CalneTo.Launcher.Models {
         public double Percent {
             // Returns 0 while TotalBytes is zero or negative, so an unknown total never divides by
             // zero. The result is not clamped. For example, 512 of 2048 bytes gives 25.
-            get { return TotalBytes <= 0 ? 0 : ((double)BytesCompleted / (double)TotalBytes) * 100.0; }
+            get { return TotalBytes <= 0 ? 0 : ((double)BytesCompleted / TotalBytes) * 100.0; }
         }
     }
 }

@@ -191,8 +191,7 @@ namespace CalneTo.Launcher.Services
 
             Normalize(existing);
             string json = JsonService.Serialize(existing);
-            string pretty = PrettyPrintJson(json);
-            File.WriteAllText(destinationConfigPath, pretty, Encoding.UTF8);
+            File.WriteAllText(destinationConfigPath, PrettyPrintJson(json), Encoding.UTF8);
             Logger.Info("Merged " + mergedFieldCount + " missing field(s) into launcher.config.json from the update package.");
         }
 

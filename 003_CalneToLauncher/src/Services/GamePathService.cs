@@ -377,8 +377,7 @@ namespace CalneTo.Launcher.Services
             {
                 try
                 {
-                    DirectoryInfo info = new DirectoryInfo(gameRoot);
-                    name = info.Name;
+                    name = new DirectoryInfo(gameRoot).Name;
                 }
                 catch
                 {
