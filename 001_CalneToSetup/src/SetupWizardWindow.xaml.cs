@@ -276,7 +276,7 @@ public partial class SetupWizardWindow : Window
         {
             Process.Start(new ProcessStartInfo
             {
-                FileName = "https://us.shop.battle.net/en-us/product/diablo-ii",
+                FileName = GamePathService.BattleNetClassicShopUrl,
                 UseShellExecute = true,
             });
             AppendActivity("Opened Battle.net Classic page.");
@@ -284,7 +284,7 @@ public partial class SetupWizardWindow : Window
         catch (Exception ex)
         {
             Logger.Error("Unable to open the Battle.net Classic page.", ex);
-            MessageBox.Show(this, "Could not open the browser. Visit:\r\nhttps://us.shop.battle.net/en-us/product/diablo-ii", "CalneTo Setup", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBox.Show(this, "Could not open the browser. Visit:\r\n" + GamePathService.BattleNetClassicShopUrl, "CalneTo Setup", MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
     }
 

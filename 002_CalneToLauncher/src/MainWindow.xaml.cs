@@ -1193,7 +1193,7 @@ namespace CalneTo.Launcher
         private void BattleNetClassicLink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
         {
             // This fallback address is used only when the event carries no Uri.
-            OpenUrl(e.Uri != null ? e.Uri.AbsoluteUri : "https://us.shop.battle.net/en-us/product/diablo-ii");
+            OpenUrl(e.Uri != null ? e.Uri.AbsoluteUri : GamePathService.BattleNetClassicShopUrl);
             e.Handled = true;
         }
 
